@@ -376,7 +376,8 @@ namespace SoulOut
             {
                 var w = _waves[i];
                 float age = Time.time - w.Start;
-                if (age >= WaveLifeSeconds)
+                // A level change may already have taken the ring.
+                if (age >= WaveLifeSeconds || w.Ring == null)
                 {
                     foreach (var go in w.Made) if (go != null) Destroy(go);
                     _waves.RemoveAt(i);

@@ -128,7 +128,6 @@ namespace UnityEngine
         public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var list = new List<T>();
@@ -151,14 +150,12 @@ namespace UnityEngine
         public override string name { get => gameObject?.name; set { if (gameObject != null) gameObject.name = value; } }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
     }
 
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && !destroyed && gameObject != null && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour { }
@@ -198,8 +195,6 @@ namespace UnityEngine
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
         public void SetPositionAndRotation(Vector3 pos, Quaternion rot) { rotation = rot; position = pos; }
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
         public Transform root { get { var t = this; while (t._parent != null) t = t._parent; return t; } }
     }
 
@@ -297,14 +292,6 @@ namespace UnityEngine
             var local = new Vector3(nx * TanHalf * aspect, ny * TanHalf, 1);
             return new Ray(transform.position, transform.rotation * local);
         }
-
-        public Vector3 WorldToScreenPoint(Vector3 world)
-        {
-            Vector3 l = Quaternion.Inverse(transform.rotation) * (world - transform.position);
-            float sx = (l.x / (l.z * TanHalf * aspect) + 1) / 2 * Screen.width;
-            float sy = (l.y / (l.z * TanHalf) + 1) / 2 * Screen.height;
-            return new Vector3(sx, sy, l.z);
-        }
     }
 
     public static class Screen
@@ -324,16 +311,11 @@ namespace UnityEngine
     {
         static HashSet<KeyCode> held = new HashSet<KeyCode>(), prev = new HashSet<KeyCode>();
         static float mouseX, mouseY;
-        static Vector3? _mouse;
         public static bool GetKey(KeyCode k) => held.Contains(k);
         public static bool GetKeyDown(KeyCode k) => held.Contains(k) && !prev.Contains(k);
-        public static bool GetKeyUp(KeyCode k) => prev.Contains(k) && !held.Contains(k);
         public static float GetAxis(string axis) => axis == "Mouse X" ? mouseX : axis == "Mouse Y" ? mouseY : 0f;
-        public static Vector3 mousePosition
-        {
-            get => _mouse ?? new Vector3(Screen.width / 2f, Screen.height / 2f, 0);
-            set => _mouse = value;
-        }
+        // The game locks the cursor at the centre of the screen.
+        public static Vector3 mousePosition => new Vector3(Screen.width / 2f, Screen.height / 2f, 0);
         public static void SetFrame(IEnumerable<KeyCode> keys, float mouseX, float mouseY)
         {
             prev = held;

@@ -45,6 +45,10 @@ public class GhostModeTests
             Assert.False(h.Gui.pauseMenuOpen);
             h.Run("");
         }
+        // Modded peers were told: the frozen yaw, the ghost state on and off, and the view pose meanwhile.
+        var sent = string.Join("; ", PhotonNetwork.Sent);
+        foreach (var e in new[] { "event 162 {0:1397706581, 1:1, 2:0}", "event 164 {0:1397706581, 1:1, 2:1}", "event 163 {0:1397706581, 1:1, 2:0", "event 164 {0:1397706581, 1:1, 2:0}" })
+            Assert.Contains(e, sent);
         h.Run("Esc");
         Assert.True(h.Gui.pauseMenuOpen);
     }
@@ -111,12 +115,12 @@ public class GhostModeTests
     [Fact]
     public void WithGhostVisibilityOff_GhostModeWorksWithoutAGhostObject()
     {
+        var h = new Host();
         // As Awake takes the setting at the next start.
         Plugin.VanillaGhostVisible.Value = false;
         VanillaSyncBridge.Enabled = false;
         try
         {
-            var h = new Host();
             h.Run("G");
             h.Run("W x30");
             Assert.True(IsGhostMode);
