@@ -28,7 +28,7 @@ public sealed class Host
     public Host()
     {
         SceneManager.LoadScene("Level");
-        RunFrames(new KeyCode[0], 0f, 0f, 1);
+        IdleFrame();
         var cam = new GameObject("Main Camera") { tag = "MainCamera" };
         Camera = cam.AddComponent<Camera>();
         cam.AddComponent<MainCameraMovement>();
@@ -47,7 +47,7 @@ public sealed class Host
             _pluginLoaded = true;
             Chainloader.LoadPlugins(typeof(Plugin).Assembly);
         }
-        RunFrames(new KeyCode[0], 0f, 0f, 1);
+        IdleFrame();
         PhotonNetwork.Sent.Clear();
     }
 
@@ -73,7 +73,7 @@ public sealed class Host
         if (tokens.Length > 1 && tokens[0] == "@p2")
         {
             FromPlayer2(tokens);
-            RunFrames(new KeyCode[0], 0f, 0f, 1);
+            IdleFrame();
             return;
         }
         var keys = new List<KeyCode>();
@@ -97,6 +97,8 @@ public sealed class Host
             EngineLoop.RunFrame(FrameSeconds);
         }
     }
+
+    static void IdleFrame() => RunFrames(new KeyCode[0], 0f, 0f, 1);
 
     static float Num(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
@@ -128,7 +130,7 @@ public sealed class Host
                     else payload[2] = a[0];
                     if (code == 163) payload[3] = a[1];
                 }
-                PhotonNetwork.NetworkingClient.OnEvent(new EventData { Code = code, CustomData = payload, Sender = 2 });
+                PhotonNetwork.NetworkingClient.OnEvent(new EventData { Code = code, CustomData = payload });
                 break;
             case "ghost":
                 // Player 2's game ghost arrives over the network.
@@ -149,8 +151,8 @@ public sealed class Host
     public Vector3 GhostSeenByOthers()
     {
         var d = CharacterSyncer.LastWritten;
-        var ghost = SoulOutInputHandler.LocalGhostObj;
-        var target = ghost != null && ghost.GetComponent<PlayerGhost>().m_target != null ? ghost.GetComponent<PlayerGhost>().m_target : Player;
+        var ghost = SoulOutInputHandler.LocalGhostObj != null ? SoulOutInputHandler.LocalGhostObj.GetComponent<PlayerGhost>() : null;
+        var target = ghost != null && ghost.m_target != null ? ghost.m_target : Player;
         return target.Center - HelperFunctions.LookToDirection(d.lookValues) * d.spectateZoom + Vector3.up * 0.5f;
     }
 

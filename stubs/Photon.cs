@@ -19,13 +19,12 @@ namespace ExitGames.Client.Photon
     {
         public byte Code;
         public object CustomData;
-        public int Sender;
     }
 }
 
 namespace Photon.Realtime
 {
-    public enum ReceiverGroup { Others, All, MasterClient }
+    public enum ReceiverGroup { Others, All }
 
     public class RaiseEventOptions
     {
@@ -42,7 +41,7 @@ namespace Photon.Realtime
 
 namespace Photon.Pun
 {
-    public enum RpcTarget { All, Others, MasterClient }
+    public enum RpcTarget { All, Others }
 
     public static class PhotonNetwork
     {
@@ -54,7 +53,7 @@ namespace Photon.Pun
         {
             Sent.Add("event " + eventCode + " " + Describe(eventContent));
             if (raiseEventOptions != null && raiseEventOptions.Receivers == ReceiverGroup.All)
-                NetworkingClient.OnEvent(new EventData { Code = eventCode, CustomData = eventContent, Sender = LocalActorNr });
+                NetworkingClient.OnEvent(new EventData { Code = eventCode, CustomData = eventContent });
             return true;
         }
 
@@ -82,16 +81,13 @@ namespace Photon.Pun
 
     public class PhotonView : MonoBehaviour
     {
-        static int _lastViewId;
-        public int ViewID = ++_lastViewId;
         public int OwnerActorNr { get; set; } = PhotonNetwork.LocalActorNr;
         public bool IsMine => OwnerActorNr == PhotonNetwork.LocalActorNr;
 
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
-            if (target != RpcTarget.MasterClient)
-                PhotonNetwork.Sent.Add("rpc " + methodName + " " + target + " on " + name + " (" + string.Join(", ", parameters.Select(PhotonNetwork.Describe)) + ")");
-            // This client is the master client and part of All.
+            PhotonNetwork.Sent.Add("rpc " + methodName + " " + target + " on " + name + " (" + string.Join(", ", parameters.Select(PhotonNetwork.Describe)) + ")");
+            // This client is part of All.
             if (target == RpcTarget.Others) return;
             foreach (var c in gameObject.GetComponents<MonoBehaviour>())
             {
