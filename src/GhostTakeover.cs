@@ -91,7 +91,7 @@ namespace SoulOut
         // exposes (linearVelocity or velocity), resolved once and cached;
         // angular velocity is set directly.
         private static readonly string[] LinearVelocityNames = new string[] { "linearVelocity", "velocity" };
-        private static System.Reflection.PropertyInfo _linearVelProp = null;
+        private static PropertyInfo _linearVelProp = null;
         private static bool _linearVelResolved = false;
 
         private static void ZeroRigidbodyVelocity(Rigidbody rb)

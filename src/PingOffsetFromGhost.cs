@@ -39,7 +39,7 @@ namespace SoulOut
         static readonly FieldInfo _photonViewField = typeof(PointPinger)
             .GetField("photonView", BindingFlags.Instance | BindingFlags.NonPublic);
 
-        static System.Reflection.MethodInfo _raiseEventMethod;
+        static MethodInfo _raiseEventMethod;
         static object _raiseEventOptionsAll;
         static object _sendOptionsReliable;
 
@@ -54,7 +54,7 @@ namespace SoulOut
             {
                 if (_raiseEventMethod == null)
                 {
-                    foreach (var m in typeof(PhotonNetwork).GetMethods(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static))
+                    foreach (var m in typeof(PhotonNetwork).GetMethods(BindingFlags.Public | BindingFlags.Static))
                     {
                         if (m.Name != "RaiseEvent") continue;
                         var ps = m.GetParameters();
@@ -67,7 +67,7 @@ namespace SoulOut
                             var optsType = ps[2].ParameterType;
                             var sendType = ps[3].ParameterType;
                             _raiseEventOptionsAll = System.Activator.CreateInstance(optsType);
-                            var rcv = optsType.GetProperty("Receivers", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
+                            var rcv = optsType.GetProperty("Receivers", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
                             if (rcv != null)
                             {
                                 var rcvType = optsType.Assembly.GetType("Photon.Realtime.ReceiverGroup");
@@ -75,7 +75,7 @@ namespace SoulOut
                                 // value, so the event may not reach every client.
                                 if (rcvType != null) rcv.SetValue(_raiseEventOptionsAll, System.Enum.Parse(rcvType, "All"), null);
                             }
-                            _sendOptionsReliable = sendType.GetField("SendReliable", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static).GetValue(null);
+                            _sendOptionsReliable = sendType.GetField("SendReliable", BindingFlags.Public | BindingFlags.Static).GetValue(null);
                             break;
                         }
                     }
@@ -309,7 +309,7 @@ namespace SoulOut
                 // happens.
                 if (target == null) return true;
 
-                target.RPC("ReceivePoint_Rpc", RpcTarget.All, (object)pt, hit.normal);
+                target.RPC("ReceivePoint_Rpc", RpcTarget.All, pt, hit.normal);
                 return false;
             }
             catch { return true; }
@@ -333,7 +333,7 @@ namespace SoulOut
             catch { return false; }
         }
 
-        static System.Reflection.MethodInfo _gamepadSchemeMethod;
+        static MethodInfo _gamepadSchemeMethod;
     }
 
     /// <summary>

@@ -124,10 +124,9 @@ namespace SoulOut
                 try
                 {
                     object result = _gameDirectionToLook.Invoke(null, new object[] { dir });
-                    Vector3 v;
                     // A non-Vector3 or non-finite result falls back to the codec for this call
                     // only; only a throw disables the game converter.
-                    if (result is Vector3 && GhostPositionCodec.IsFinite(v = (Vector3)result)) return v;
+                    if (result is Vector3 v && GhostPositionCodec.IsFinite(v)) return v;
                 }
                 catch
                 {
@@ -136,7 +135,7 @@ namespace SoulOut
                     _gameDirectionToLook = null;
                 }
             }
-            return (Vector3)GhostPositionCodec.DirectionToLook(dir);
+            return GhostPositionCodec.DirectionToLook(dir);
         }
 
         private static void SyncPrefix(object __instance)
