@@ -1,13 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using Photon.Pun;
 using HarmonyLib;
-using BepInEx;
-using BepInEx.Configuration;
 using UnityEngine;
-using UnityEngine.UI;
-using TMPro;
 
 namespace SoulOut
 {

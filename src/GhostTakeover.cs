@@ -1,9 +1,6 @@
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using UnityEngine;
-using UnityEngine.UI;
-using SoulOut;
 
 namespace SoulOut
 {

@@ -1,13 +1,7 @@
-using System;
-using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.SceneManagement;
-using UnityEngine.UI;
-using TMPro;
-using SoulOut;
 
 namespace SoulOut
 {

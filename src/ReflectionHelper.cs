@@ -1,8 +1,5 @@
 using System;
 using System.Reflection;
-using UnityEngine;
-using UnityEngine.UI;
-using SoulOut;
 
 namespace SoulOut
 {

@@ -387,12 +387,7 @@ namespace UnityEngine.SceneManagement
     }
 }
 
-namespace UnityEngine.UI
-{
-    public abstract class Graphic : MonoBehaviour { }
-}
-
 namespace TMPro
 {
-    public class TextMeshProUGUI : UnityEngine.UI.Graphic { public string text { get; set; } }
+    public class TextMeshProUGUI : UnityEngine.MonoBehaviour { public string text { get; set; } }
 }
