@@ -405,21 +405,21 @@ namespace SoulOut
                 if (!Patch_PingOffsetFromGhost.TryGetFrozenYaw(actorNr, out yaw))
                     return true;
 
-                Vector3 origin;
+                Vector3 lookDir;
                 // Prefer the live RemoteValue look. Fall back to the last raw look kept in
                 // RawLook, and let the original Update run if there is neither.
-                if (!TryGetRemoteLookDir(owner, out origin))
+                if (!TryGetRemoteLookDir(owner, out lookDir))
                 {
                     if (!Patch_LockBodyDirWhenGhosted.RawLook.TryGetValue(actorNr, out Vector2 raw))
                         return true;
-                    origin = GhostPositionCodec.DirectionFromLook(raw);
-                    if (!GhostPositionCodec.IsFinite(origin)) return true;
+                    lookDir = GhostPositionCodec.DirectionFromLook(raw);
+                    if (!GhostPositionCodec.IsFinite(lookDir)) return true;
                 }
 
                 // Places the ghost behind the target along the look direction, raised by 0.5. With
-                // Center (0,1,0), origin (0,0,1) and spectateZoom 4, this gives (0,1.5,-4).
+                // Center (0,1,0), look direction (0,0,1) and spectateZoom 4, this gives (0,1.5,-4).
                 Vector3 pos = target.Center
-                              - origin * owner.data.spectateZoom
+                              - lookDir * owner.data.spectateZoom
                               + Vector3.up * 0.5f;
 
                 // The factor deltaTime*3 moves about 5% of the way per frame at 60 fps. Lerp
@@ -438,7 +438,7 @@ namespace SoulOut
                 }
                 else
                 {
-                    Quaternion rot = Quaternion.LookRotation(origin, Vector3.up);
+                    Quaternion rot = Quaternion.LookRotation(lookDir, Vector3.up);
                     __instance.transform.rotation = Quaternion.Slerp(
                         __instance.transform.rotation, rot, Time.deltaTime * 5f);
                 }

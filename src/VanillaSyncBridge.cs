@@ -223,36 +223,36 @@ namespace SoulOut
         {
             encoding = default(GhostPositionCodec.GhostEncoding);
             SoulOutInputHandler ctrl = SoulOutInputHandler.Instance;
-            GameObject gameObj = SoulOutInputHandler.LocalGhostObj;
-            if (ctrl == null || gameObj == null) return false;
-            PlayerGhost pg = gameObj.GetComponent<PlayerGhost>();
+            GameObject ghostObj = SoulOutInputHandler.LocalGhostObj;
+            if (ctrl == null || ghostObj == null) return false;
+            PlayerGhost pg = ghostObj.GetComponent<PlayerGhost>();
             if (pg == null) return false;
 
             // With no spectate target, the encoding is relative to the player's own body.
             Character target = pg.m_target != null ? pg.m_target : character;
             if (target == null) return false;
-            Vector3 targetCT = target.Center;
+            Vector3 targetCenter = target.Center;
             Vector3 goalEye = ctrl.GhostPos;
-            if (!GhostPositionCodec.IsFinite(targetCT) || !GhostPositionCodec.IsFinite(goalEye)) return false;
+            if (!GhostPositionCodec.IsFinite(targetCenter) || !GhostPositionCodec.IsFinite(goalEye)) return false;
 
             // Cap the goal at MaxDistance from a point 0.5 m above the target center.
-            Vector3 cappedFromTarget = goalEye - targetCT - Vector3.up * 0.5f;
+            Vector3 cappedFromTarget = goalEye - targetCenter - Vector3.up * 0.5f;
             float cappedDist = cappedFromTarget.magnitude;
             // The cap is at least 1 m. Since cappedDist must exceed it, the division is never by
             // zero. Example: MaxDistance 1000 with the ghost 1500 m from the anchor scales the
             // offset by 1000/1500 to 1000 m in the same direction.
             float capMax = Mathf.Max(1f, MaxDistance);
             if (cappedDist > capMax)
-                goalEye = targetCT + Vector3.up * 0.5f + cappedFromTarget * (capMax / cappedDist);
+                goalEye = targetCenter + Vector3.up * 0.5f + cappedFromTarget * (capMax / cappedDist);
 
-            Vector3 law;
-            if (!GhostPositionCodec.TrySolveDirection(targetCT, goalEye, out law)) return false;
+            Vector3 lookDir;
+            if (!GhostPositionCodec.TrySolveDirection(targetCenter, goalEye, out lookDir)) return false;
 
-            Vector3 look = DirectionToLook(law);
+            Vector3 look = DirectionToLook(lookDir);
             // Only the pitch and yaw components are encoded; z is dropped.
             Vector2 pitchYaw = new Vector2(look.x, look.y);
             return GhostPositionCodec.TryEncodeLook(
-                targetCT, goalEye, pitchYaw,
+                targetCenter, goalEye, pitchYaw,
                 _hasLastEncodedLook, _lastEncodedLook,
                 out encoding);
         }
