@@ -121,14 +121,14 @@ public sealed class Host
                 byte code = byte.Parse(t[2]);
                 var a = t.Skip(3).Where(s => s != "nomagic").Select(Num).ToArray();
                 var payload = new Dictionary<byte, object>();
-                if (!t.Contains("nomagic")) payload[0] = 0x534F4F55;
-                if (code == 161) { payload[1] = new Vector3(a[0], a[1], a[2]); payload[2] = 2; }
+                if (!t.Contains("nomagic")) payload[0] = Patch_PingOffsetFromGhost.PingOwnerMagic;
+                if (code == Patch_PingOffsetFromGhost.PingOwnerEventCode) { payload[1] = new Vector3(a[0], a[1], a[2]); payload[2] = 2; }
                 else
                 {
                     payload[1] = 2;
-                    if (code == 164) payload[2] = (int)a[0];
+                    if (code == Patch_PingOffsetFromGhost.GhostStateEventCode) payload[2] = (int)a[0];
                     else payload[2] = a[0];
-                    if (code == 163) payload[3] = a[1];
+                    if (code == Patch_PingOffsetFromGhost.ViewYawEventCode) payload[3] = a[1];
                 }
                 PhotonNetwork.NetworkingClient.OnEvent(new EventData { Code = code, CustomData = payload });
                 break;
